@@ -44,7 +44,7 @@ internal static class AutoIndentTests
     /// Waits at most 15 seconds for FormClosed, so a form that never closes fails the wait instead
     /// of hanging.
     /// </summary>
-    private static async Task CloseAsync(Form app)
+    internal static async Task CloseAsync(Form app)
     {
         var closed = new TaskCompletionSource();
         app.FormClosed += (_, _) => closed.TrySetResult();
@@ -57,4 +57,34 @@ internal static class AutoIndentTests
             .Single(item => item.Text?.StartsWith("편집") == true)
             .DropDownItems.OfType<ToolStripMenuItem>()
             .Single(item => item.Text == "자동 들여쓰기");
+
+    public static async Task RunAsync(Form host, string folder, string output, Action<bool, string> check)
+    {
+        string profile = Path.Combine(folder, "indent-profile");
+        var app = new MainForm(profile, []);
+        app.Show(host);
+        await app.Ready;
+        var s = app.Current.Editor;
+        Reset(s, "\tif (ready)");
+        PressEnter(s);
+        check(AtEnd(s, "\tif (ready)\n\t"), "Enter keeps tab indentation in an LF document");
+        Reset(s, "  first\r\n    second", 0);
+        PressEnter(s);
+        check(AtEnd(s, "  first\r\n    second\r\n    "), "Enter keeps space indentation in a CRLF document");
+        Reset(s, " \t한글 😀 끝");
+        PressEnter(s);
+        check(AtEnd(s, " \t한글 😀 끝\n \t"), "Enter keeps indentation after multibyte text");
+        Reset(s, "\tplain");
+        Option(app).PerformClick();
+        PressEnter(s);
+        check(!Option(app).Checked && AtEnd(s, "\tplain\n"), "The Edit menu item turns auto-indent off");
+        await CloseAsync(app);
+        app.Dispose();
+        app = new MainForm(profile, []);
+        app.Show(host);
+        await app.Ready;
+        check(!Option(app).Checked && !app.Current.Editor.AutoIndent, "The auto-indent setting comes back after a restart");
+        await CloseAsync(app);
+        app.Dispose();
+    }
 }

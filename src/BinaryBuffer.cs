@@ -228,10 +228,10 @@ internal sealed class BinaryBuffer : IDisposable
         });
     }
 
-    public async Task<long> FindAsync(byte[] pattern, long start, long limit, CancellationToken ct)
+    public async Task<long> FindAsync(byte[] pattern, long start, long limit, CancellationToken ct = default)
         => await ScanAsync(pattern, start, limit, false, ct);
 
-    public async Task<long> CountAsync(byte[] pattern, CancellationToken ct)
+    public async Task<long> CountAsync(byte[] pattern, CancellationToken ct = default)
         => await ScanAsync(pattern, 0, Length, true, ct);
 
     /// <summary>

@@ -42,7 +42,7 @@ internal static class DialogUiTests
     /// </summary>
     public static async Task RunAsync(Form host, string folder, string output, Action<bool, string> check)
     {
-        using var app = new MainForm(Path.Combine(folder, "dialogs-profile"));
+        using var app = new MainForm(Path.Combine(folder, "dialogs-profile"), []);
         app.Show(host);
         await app.Ready;
         app.Current.Editor.SetText("alpha beta alpha");
@@ -131,7 +131,8 @@ internal static class DialogUiTests
                    MessageBoxButtons.OK, MessageBoxIcon.Warning))
         {
             await Inspect(app, message, output, "dialog-long-message", check);
-            check(message.Height <= message.LogicalToDeviceUnits(500) && Descendants(message).OfType<Panel>().Any(p => p.AutoScroll && p.VerticalScroll.Visible),
+            // Mono reports a hidden panel's scroll bar as invisible, so the scrolled extent is compared instead.
+            check(message.Height <= message.LogicalToDeviceUnits(500) && Descendants(message).OfType<Panel>().Any(p => p.AutoScroll && p.DisplayRectangle.Height > p.ClientSize.Height),
                 "Lengthy messages use scrolling instead of an oversized window");
         }
 

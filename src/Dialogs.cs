@@ -11,7 +11,7 @@ internal static class Dialogs
     /// Returns null when cancelled; otherwise the checkbox state, the text, and the start and step
     /// values.
     /// </summary>
-    public static (bool wholeColumn, string text, long start, long step)? Column(IWin32Window? owner)
+    public static (bool Number, string Text, long Start, long Increment)? Column(IWin32Window? owner)
     {
         using var d = new ColumnDialog();
         return d.ShowDialog(owner) == DialogResult.OK ? d.Value : null;

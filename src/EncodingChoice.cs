@@ -17,6 +17,7 @@ internal record EncodingChoice(string Name, int CodePage, bool Bom = false)
         : CodePage == 12001 ? new System.Text.UTF32Encoding(true, Bom, true)
         : System.Text.Encoding.GetEncoding(CodePage, System.Text.EncoderFallback.ExceptionFallback,
             System.Text.DecoderFallback.ExceptionFallback);
+    public static EncodingChoice Default => FileTypes.Utf8;
     public override string ToString() => Name;
 }
 /// <summary>

@@ -145,7 +145,7 @@ internal sealed class FindForm : StyledDialog
         finally { if (ReferenceEquals(cancel, operation)) cancel = null; operation.Dispose(); }
     }
 
-    public async Task FindNextAsync(bool backwards, bool record = true)
+    public async Task FindNextAsync(bool backwards = false, bool record = true)
     {
         var d = main.Current; if (d == null || query.Text.Length == 0) return;
         cancel?.Cancel(); result.ForeColor = Color.FromArgb(0, 116, 106);
@@ -161,7 +161,7 @@ internal sealed class FindForm : StyledDialog
             var found = Search.In(e, query.Text, start, backwards ? 0 : e.Length, Flags); var wrapped = false;
             if (found == null && wrap.Checked) { found = Search.In(e, query.Text, backwards ? e.Length : 0, start, Flags); wrapped = true; }
             if (found == null) { result.Text = "찾는 내용이 없습니다."; return; }
-            e.Select(found.Value.Start, found.Value.End); lastEditor = e; lastQuery = query.Text; lastEmpty = found.Value.Start == found.Value.End ? found.Value.Start : null;
+            e.Select(found.Value.start, found.Value.end); lastEditor = e; lastQuery = query.Text; lastEmpty = found.Value.start == found.Value.end ? found.Value.start : null;
             result.Text = wrapped ? "문서 경계에서 이어서 찾았습니다." : "일치하는 항목을 찾았습니다.";
             return;
         }
@@ -216,8 +216,8 @@ internal sealed class FindForm : StyledDialog
             main.Macros.RecordAction(new() { Kind = MacroStepKind.Replace, Query = query.Text, Replacement = replacement.Text, Flags = Flags, Wrap = wrap.Checked });
             // Replace only acts when the current selection is itself exactly a match; otherwise it
             // just moves to the next match, so the first click selects and the second replaces.
-            if (Search.In(e, query.Text, e.SelectionStart, e.SelectionEnd, Flags) is { } f && f.Start == e.SelectionStart && f.End == e.SelectionEnd)
-            { var start = f.Start; int length = Search.Replace(e, replacement.Text, regex.Checked); e.Select(start, start + length); }
+            if (Search.In(e, query.Text, e.SelectionStart, e.SelectionEnd, Flags) is { } f && f.start == e.SelectionStart && f.end == e.SelectionEnd)
+            { var start = f.start; int length = Search.Replace(e, replacement.Text, regex.Checked); e.Select(start, start + length); }
             // record is false because the Replace macro step already covers the following find.
             await FindNextAsync(false, false); return;
         }

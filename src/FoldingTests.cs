@@ -31,6 +31,17 @@ internal static class FoldingTests
     <p>outside</p>
     """;
 
+    /// <summary>
+    /// Scintilla's message numbers and fold flag for what these checks read from the editor.
+    /// </summary>
+    static class Native
+    {
+        public const int SCI_GETFOLDLEVEL = 2223, SC_FOLDLEVELHEADERFLAG = 0x2000, SCI_GETFOLDEXPANDED = 2230,
+            SCI_GETLINEVISIBLE = 2228, SCI_POSITIONFROMLINE = 2167, SCI_GETMARGINWIDTHN = 2243,
+            SCI_POINTYFROMPOSITION = 2165, SCI_TEXTHEIGHT = 2279, SCI_GETLINECOUNT = 2154,
+            SCI_EMPTYUNDOBUFFER = 2175, SCI_GOTOLINE = 2024, WM_LBUTTONDOWN = 0x0201, WM_LBUTTONUP = 0x0202;
+    }
+
     static bool Header(Sci s, int line) => ((int)s.Call(Native.SCI_GETFOLDLEVEL, line) & Native.SC_FOLDLEVELHEADERFLAG) != 0;
     static bool Expanded(Sci s, int line) => s.Call(Native.SCI_GETFOLDEXPANDED, line) != 0;
     static bool Visible(Sci s, int line) => s.Call(Native.SCI_GETLINEVISIBLE, line) != 0;
@@ -70,20 +81,20 @@ internal static class FoldingTests
     public static async Task RunAsync(Form host, string folder, string output, Action<bool, string> check)
     {
         var languages = new Languages();
-        var app = new MainForm("code-folding.c", true);
+        var app = new MainForm(Path.Combine(folder, "fold-profile"), []);
         var closed = new TaskCompletionSource();
         app.FormClosed += (_, _) => closed.TrySetResult();
         // The delay gives the form time to create its handle and lay out before the editor is
         // queried.
-        app.Show(); app.Activate(); await Task.Delay(500);
-        Document d = (Document)typeof(MainForm).GetField("active", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(app)!;
-        Sci s = d.Sci;
-        Load(s, languages, "C/C++", CSource);
+        app.Show(); app.Activate(); await app.Ready; await Task.Delay(500);
+        Document d = app.Current;
+        Sci s = d.Editor;
+        Load(s, languages, "c", CSource);
         ToolStripMenuItem view = app.MainMenuStrip!.Items.OfType<ToolStripMenuItem>().Single(item => item.Text?.StartsWith("보기") == true);
         ToolStripMenuItem foldMenu = view.DropDownItems.OfType<ToolStripMenuItem>().Single(item => item.Text == "코드 접기");
-        ToolStripMenuItem current = view.DropDownItems.OfType<ToolStripMenuItem>().Single(item => item.Text == "현재 구간 접기 / 펼치기");
-        ToolStripMenuItem all = view.DropDownItems.OfType<ToolStripMenuItem>().Single(item => item.Text == "모두 접기");
-        ToolStripMenuItem expand = view.DropDownItems.OfType<ToolStripMenuItem>().Single(item => item.Text == "모두 펼치기");
+        ToolStripMenuItem current = foldMenu.DropDownItems.OfType<ToolStripMenuItem>().Single(item => item.Text == "현재 구간 접기 / 펼치기");
+        ToolStripMenuItem all = foldMenu.DropDownItems.OfType<ToolStripMenuItem>().Single(item => item.Text == "모두 접기");
+        ToolStripMenuItem expand = foldMenu.DropDownItems.OfType<ToolStripMenuItem>().Single(item => item.Text == "모두 펼치기");
 
         // These line indices follow CSource: line 1 holds a "{" inside a string and line 2 a "}"
         // inside a comment, so neither may change fold levels.
@@ -92,7 +103,7 @@ internal static class FoldingTests
         // Header lines are captured once while everything is expanded, so collapse all and expand
         // all are checked against the same set.
         int[] headers = Enumerable.Range(0, (int)s.Call(Native.SCI_GETLINECOUNT)).Where(line => Header(s, line)).ToArray();
-        string previousText = s.Text();
+        string previousText = s.AllText();
 
         s.Call(Native.SCI_GOTOLINE, innerBody); await Task.Delay(100);
         current.PerformClick(); await Task.Delay(100);
@@ -109,24 +120,24 @@ internal static class FoldingTests
         check(headers.All(line => !Expanded(s, line)), "collapse all folds");
         expand.PerformClick(); await Task.Delay(100);
         check(headers.All(line => Expanded(s, line)), "expand all unfolds");
-        check(s.Text() == previousText, "folding leaves the text unchanged");
+        check(s.AllText() == previousText, "folding leaves the text unchanged");
 
         s.Call(Native.SCI_GOTOLINE, innerBody); await Task.Delay(100);
-        DispatchShortcut(app, Keys.Alt | Keys.Oem4); await Task.Delay(100);
+        DispatchShortcut(app, Keys.Control | Keys.Alt | Keys.B); await Task.Delay(100);
         check(!Visible(s, innerBody), "collapse shortcut collapses the nearest enclosing level");
-        DispatchShortcut(app, Keys.Alt | Keys.Oem6); await Task.Delay(100);
+        DispatchShortcut(app, Keys.Control | Keys.Alt | Keys.B); await Task.Delay(100);
         check(Visible(s, innerBody), "expand shortcut expands the nearest enclosing level");
 
-        Load(s, languages, "HTML", HtmlSource);
+        Load(s, languages, "html", HtmlSource);
         // In HtmlSource lines 1 and 2 hold img and br, which are void tags and must not start
         // folds.
         check(Header(s, 0) && !Header(s, 1) && !Header(s, 2) && Header(s, 3) && Header(s, 4), "void tags do not open folds");
 
-        foldMenu.PerformClick(); await Task.Delay(100);
+        // Plain text has no folding, so its fold headers go and the folding menu is disabled.
+        Load(s, languages, "normal", HtmlSource);
+        app.UpdateStatus();
         int lineCount = (int)s.Call(Native.SCI_GETLINECOUNT);
-        check(Enumerable.Range(0, lineCount).All(line => !Header(s, line)), "disabling code folding removes fold headers");
-        // Folding is switched back on so the menu toggle ends in its starting state.
-        foldMenu.PerformClick(); await Task.Delay(100);
+        check(Enumerable.Range(0, lineCount).All(line => !Header(s, line)) && !foldMenu.Enabled, "plain text removes fold headers and disables code folding");
 
         app.Close();
         // Closing is bounded to four seconds so a blocked close fails the check instead of hanging

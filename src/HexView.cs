@@ -144,7 +144,7 @@ sealed class HexView : Control
 
     public void ReleaseSource() => buffer?.Release();
     public void ReopenSource() => buffer?.Reopen();
-    public Task<long> FindAsync(byte[] pattern, long start, CancellationToken ct) => buffer!.FindAsync(pattern, start, Length, ct);
+    public Task<long> FindAsync(byte[] pattern, long start, CancellationToken ct = default) => buffer!.FindAsync(pattern, start, Length, ct);
     public Task<long> CountAsync(byte[] pattern, CancellationToken ct) => buffer!.CountAsync(pattern, ct);
 
     public byte[] SelectedBytes()

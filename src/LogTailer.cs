@@ -33,7 +33,7 @@ internal sealed class LogTailer
     public static async Task<LogTailer> CreateAsync(string path, Encoding encoding, FileState expected)
     {
         var monitor = new LogTailer(path, encoding);
-        await using var file = FileState.Open(path);
+        using var file = FileState.Open(path);
         monitor.state = FileState.Read(file);
         // The file must still match what the caller loaded, otherwise the bytes after the offset
         // would not continue the text already shown.
@@ -77,7 +77,7 @@ internal sealed class LogTailer
         try { file = FileState.Open(path); }
         catch (FileNotFoundException) { missing = true; return new("", false, true, new(), offset); }
         catch (DirectoryNotFoundException) { missing = true; return new("", false, true, new(), offset); }
-        await using (file)
+        using (file)
         {
             var current = FileState.Read(file);
             // A different volume or index means another file now sits at the path; a length below

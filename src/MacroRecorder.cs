@@ -5,15 +5,20 @@ namespace LitePad;
 
 internal enum MacroStepKind
 {
+    Command,
     Char,
     Key,
-    Message,
-    Search,
+    Find,
     Replace,
     InsertNumber,
     InsertGuid,
     InsertDateTime,
     Macro,
+    ReplaceAll,
+    ConvertEol,
+    Format,
+    SortLines,
+    Column,
 }
 
 internal sealed record MacroStep

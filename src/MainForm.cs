@@ -8,7 +8,8 @@ namespace LitePad;
 
 internal sealed class MainForm : Form
 {
-    readonly TabControl tabs = new() { Dock = DockStyle.Fill, DrawMode = TabDrawMode.OwnerDrawFixed, Padding = new Point(32, 7) };
+    // The fixed item height keeps room for the tab icon; Mono otherwise recomputes it from the font alone.
+    readonly TabControl tabs = new() { Dock = DockStyle.Fill, DrawMode = TabDrawMode.OwnerDrawFixed, Padding = new Point(32, 7), ItemSize = new Size(0, 30) };
     private readonly record struct TabHeaderState(string Name, bool Dirty);
     readonly UiImages uiImages = new();
     readonly ToolbarIcons toolbarArtwork = new();
@@ -348,7 +349,7 @@ internal sealed class MainForm : Form
         {
             // A document that fails to load is removed again, so no half-loaded tab is left
             // behind.
-            docs.Remove(d); tabs.TabPages.Remove(d.Page); d.Dispose(); throw;
+            docs.Remove(d); RemovePage(d.Page); d.Dispose(); throw;
         }
         finally
         {
@@ -357,6 +358,16 @@ internal sealed class MainForm : Form
             busy = false;
             UpdateStatus();
         }
+    }
+
+    /// <summary>
+    /// The active control leaves the page first: when it goes away with its page, Mono's TabControl reads its
+    /// selected index before correcting it and throws.
+    /// </summary>
+    private void RemovePage(TabPage page)
+    {
+        if (page.Contains(ActiveControl)) ActiveControl = tabs;
+        tabs.TabPages.Remove(page);
     }
 
     private static int MatchingBom(string path, EncodingChoice encoding)
@@ -441,7 +452,7 @@ internal sealed class MainForm : Form
                 // For a dirty restored document, the saved stamp and length are written back into
                 // the loaded state so that the external-change check compares against the file as
                 // it was when the edits began, not against the snapshot file.
-                if (sd.Dirty && sd.Stamp != default) { d.Stamp = sd.Stamp; d.OriginalLength = sd.OriginalLength; if (d.LoadedState is { } state) { state.WriteTicks = sd.Stamp.Ticks; state.Length = sd.OriginalLength; d.LoadedState = state; } }
+                if (sd.Dirty && sd.Stamp != default) { d.Stamp = sd.Stamp; d.OriginalLength = sd.OriginalLength; if (d.LoadedState is { } state) d.LoadedState = state with { WriteTicks = sd.Stamp.Ticks, Length = sd.OriginalLength }; }
             }
             catch (Exception ex)
             {
@@ -449,7 +460,7 @@ internal sealed class MainForm : Form
                 errors.Add(sd.Name + ": " + ex.Message);
                 // A document that failed partway is removed and disposed; its session entry stays
                 // in the unavailable list so the next backup keeps it.
-                if (d != null) { docs.Remove(d); tabs.TabPages.Remove(d.Page); d.Dispose(); }
+                if (d != null) { docs.Remove(d); RemovePage(d.Page); d.Dispose(); }
             }
             finally
             {
@@ -617,7 +628,7 @@ internal sealed class MainForm : Form
         }
         // The document is also removed from the compare set so a closed tab cannot be one of the
         // two compared.
-        docs.Remove(d); compare.Remove(d); tabs.TabPages.Remove(d.Page);
+        docs.Remove(d); compare.Remove(d); RemovePage(d.Page);
         if (d.Editor is not null) macros.Detach(d.Editor);
         d.Dispose();
         // At least one tab is always kept open.
@@ -649,7 +660,9 @@ internal sealed class MainForm : Form
             await BackupAsync();
             windowPlacement.Save(WindowPlacementStore.Capture(this, lastVisibleWindowState));
             macros.Dispose();
-            allowClose = true; Close();
+            // Mono ignores Close on a disabled form and inside a closing handler that is still running, so the
+            // final pass is queued on the form enabled again.
+            Enabled = true; allowClose = true; BeginInvoke(new Action(Close));
         }
         catch (Exception ex) { closing = false; Enabled = true; backupTimer.Start(); fileMonitorTimer.Start(); Dialogs.Message(this, "세션 또는 창 설정 저장에 실패해 창을 유지합니다.\n" + ex.Message, "종료 보류", MessageBoxButtons.OK, MessageBoxIcon.Error); }
     }
@@ -739,7 +752,7 @@ internal sealed class MainForm : Form
         var path = d.Path;
         // The old tab is removed before reopening because OpenAsync would otherwise find the same
         // path already open and only select it.
-        docs.Remove(d); tabs.TabPages.Remove(d.Page); d.Dispose();
+        docs.Remove(d); RemovePage(d.Page); d.Dispose();
         await OpenAsync(path, hex);
     }
 
@@ -920,6 +933,15 @@ internal sealed class MainForm : Form
             toolbarArtwork.Dispose();
             uiImages.Dispose();
         }
+    }
+
+    /// <summary>
+    /// Mono's Windows Forms lacks Control.LogicalToDeviceUnits; one logical unit is one pixel at 96 DPI.
+    /// </summary>
+    private new int LogicalToDeviceUnits(int value)
+    {
+        using var graphics = CreateGraphics();
+        return (int)Math.Round(value * graphics.DpiX / 96f);
     }
 
     public async Task Guard(Func<Task> operation)

@@ -17,15 +17,15 @@ internal static class Program
         // editor control that needs it.
         NativeLibrary.Load(Path.Combine(AppContext.BaseDirectory, "Scintilla.dll"));
         if (args.Contains("--self-test")) return SelfTests.Run();
-        if (args.Contains("--preview-test")) return SelfTests.Run(preview: true);
-        if (args.Contains("--macro-test")) return SelfTests.Run(preview: true, macro: true);
-        if (args.Contains("--monitor-test")) return SelfTests.Run(monitor: true);
-        if (args.Contains("--ui-test")) return SelfTests.Run(ui: true);
-        if (args.Contains("--search-test")) return SelfTests.Run(search: true);
-        if (args.Contains("--window-test")) return SelfTests.Run(window: true);
-        if (args.Contains("--fold-test")) return SelfTests.Run(fold: true);
-        if (args.Contains("--indent-test")) return SelfTests.Run(indent: true);
-        if (args.Contains("--dialog-test")) return SelfTests.Run(dialog: true);
+        if (args.Contains("--preview-test")) return SelfTests.Run(previewOnly: true);
+        if (args.Contains("--macro-test")) return SelfTests.Run(previewOnly: true, macroOnly: true);
+        if (args.Contains("--monitor-test")) return SelfTests.Run(monitorOnly: true);
+        if (args.Contains("--ui-test")) return SelfTests.Run(uiOnly: true);
+        if (args.Contains("--search-test")) return SelfTests.Run(searchOnly: true);
+        if (args.Contains("--window-test")) return SelfTests.Run(windowOnly: true);
+        if (args.Contains("--fold-test")) return SelfTests.Run(foldOnly: true);
+        if (args.Contains("--indent-test")) return SelfTests.Run(indentOnly: true);
+        if (args.Contains("--dialog-test")) return SelfTests.Run(dialogOnly: true);
         bool demo = args.Contains("--demo");
         int profileArg = Array.IndexOf(args, "--profile");
         // A profile path is used only when a value follows the flag; a trailing --profile falls
@@ -40,6 +40,8 @@ internal static class Program
             // The exclusive lock file lets only one instance run per profile; a second one gets an
             // IOException here and exits with code 1.
             mutex = new FileStream(Path.Combine(profile, ".lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            // Mono does not enforce FileShare.None across processes; the byte-range lock does.
+            mutex.Lock(0, 1);
         }
         catch (IOException)
         {

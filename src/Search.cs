@@ -8,7 +8,7 @@ internal static class Search
     /// Yields to the UI about every 12 ms and aborts if the document changes or the token is
     /// cancelled.
     /// </summary>
-    public static async Task<long> CountAsync(Sci s, string query, int flags, CancellationToken ct)
+    public static async Task<long> CountAsync(Sci s, string query, int flags, CancellationToken ct = default)
     {
         if (query.Length == 0) return 0;
         long count = 0, position = 0, revision = s.Revision, length = s.Length;
@@ -59,7 +59,7 @@ internal static class Search
         return (int)s.Bytes(regex ? Sci.SCI_REPLACETARGETRE : Sci.SCI_REPLACETARGET, bytes, bytes.Length);
     }
 
-    public static async Task<int> ReplaceAllAsync(Sci s, string query, string replacement, int flags)
+    public static async Task<int> ReplaceAllAsync(Sci s, string query, string replacement, int flags = Sci.SCFIND_REGEX)
     {
         var count = 0;
         long position = 0;

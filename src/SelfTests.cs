@@ -264,7 +264,7 @@ internal static class SelfTests
         s.Select(0, 6);
         string profile = Path.Combine(folder, "profile");
         var store = new SessionStore(profile);
-        await store.SaveAsync([doc], 0, true, true, snapshotUntitled: true);
+        await store.SaveAsync([doc], 0, true, true, false);
         var session = store.Read();
         Check(session.Documents.Count == 1 && session.Documents[0].Snapshot is not null,
             "Unsaved tab committed to session manifest");
@@ -278,7 +278,7 @@ internal static class SelfTests
         finally { restored.Dispose(); }
         // A second save makes a prior generation exist, so corrupting the current manifest can
         // fall back to the earlier one.
-        await store.SaveAsync([doc], 0, false, false, snapshotUntitled: true);
+        await store.SaveAsync([doc], 0, false, false, false);
         File.WriteAllText(store.Manifest, "corrupt");
         Check(store.Read().Documents[0].Name == "미저장 한글",
             "Corrupt session manifest falls back to prior generation");
@@ -288,7 +288,7 @@ internal static class SelfTests
 
         string hugeText = Path.Combine(folder, "large-256MiB.log");
         byte[] oneKiB = Encoding.UTF8.GetBytes(new string('a', 1023) + "\n");
-        await using (var write = new FileStream(hugeText, FileMode.CreateNew, FileAccess.Write,
+        using (var write = new FileStream(hugeText, FileMode.CreateNew, FileAccess.Write,
             FileShare.None, 1024 * 1024, FileOptions.Asynchronous))
         {
             byte[] chunk = new byte[1024 * 1024];
