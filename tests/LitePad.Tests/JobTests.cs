@@ -141,11 +141,14 @@ public class JobTests
         text.Call(2573, 10, 12);
         Ui.Click(app, "보기", "자동 줄바꿈");
         Ui.Click(app, "보기", "확대");
+        await app.OpenAsync(Write(profile, "view.md", Encoding.UTF8.GetBytes("# 보기\n")));
+        await app.ShowDocumentViewAsync(DocumentViewMode.Split);
         await app.OpenAsync(Write(profile, "b.bin", [0, 1, 2, 3]));
         app.Current.Hex.InsertBytes(1, [9]);
         await Ui.CloseAsync(app);
         app = await Ui.StartAsync(profile);
-        Assert.Equal(2, app.Documents.Count);
+        Assert.Equal(3, app.Documents.Count);
+        Assert.Equal(DocumentViewMode.Split, app.Documents[1].Surface.Mode);
         var restored = app.Documents[0];
         Assert.Equal(("저장 안 한 글\nline two", true), (restored.Editor.AllText(), restored.Dirty));
         Assert.Equal((2L, 1L, 1L), (restored.Editor.Call(2570), restored.Editor.Call(2269), restored.Editor.Call(2374)));
@@ -174,6 +177,85 @@ public class JobTests
         Assert.Contains("new-session-", said);
         await Ui.CloseAsync(app);
         Assert.Single(Directory.GetDirectories(Path.GetDirectoryName(profile)!, "new-session-*"));
+    });
+
+    [Fact]
+    public void EditMenuDuplicatesDeletesMovesSortsAndUndoes() => Ui.Run(async () =>
+    {
+        var app = await Ui.StartAsync();
+        var s = app.Current.Editor;
+        s.SetText("b\na\nc");
+        s.Call(2031, 2);
+        Ui.Click(app, "편집", "선택 / 현재 줄 복제");
+        Assert.Equal("b\nb\na\nc", s.AllText());
+        Ui.Click(app, "편집", "현재 줄 삭제");
+        s.Select(2, 2);
+        Ui.Click(app, "편집", "줄 아래로 이동");
+        Assert.Equal("b\nc\na", s.AllText());
+        Ui.Click(app, "편집", "모두 선택");
+        Ui.Click(app, "편집", "선택 줄 오름차순 정렬");
+        Assert.Equal("a\nb\nc", s.AllText());
+        Ui.Click(app, "편집", "실행 취소");
+        Assert.Equal("b\nc\na", s.AllText());
+        Ui.Click(app, "편집", "다시 실행");
+        Ui.Click(app, "편집", "모두 선택");
+        Ui.Click(app, "편집", "잘라내기");
+        Assert.Equal(0, s.Length);
+        Ui.Click(app, "편집", "붙여넣기");
+        Ui.Click(app, "편집", "붙여넣기");
+        Assert.Equal("a\nb\nca\nb\nc", s.AllText());
+        await Ui.CloseAsync(app);
+    });
+
+    [Fact]
+    public void FindDialogFindsNextAndReplacesAllInEveryTab() => Ui.Run(async () =>
+    {
+        var app = await Ui.StartAsync();
+        var first = app.Current.Editor;
+        first.SetText("a1 b2 a1");
+        var second = app.NewDocument().Editor;
+        second.SetText("c3");
+        Ui.Click(app, "검색", "바꾸기…");
+        var find = Application.OpenForms.OfType<FindForm>().Single();
+        var boxes = Ui.Descendants(find).OfType<TextBox>().ToArray();
+        (boxes[0].Text, boxes[1].Text) = ("([a-z])(\\d)", "\\2\\1");
+        foreach (var name in new[] { "정규식", "모든 텍스트 탭에서 바꾸기" }) Ui.Descendants(find).OfType<CheckBox>().Single(x => x.Text == name).Checked = true;
+        Ui.Button(find, "모두 바꾸기").PerformClick();
+        await Ui.Until(() => second.AllText() == "3c", "replace all");
+        Assert.Equal("1a 2b 1a", first.AllText());
+        Assert.Contains("2개 문서에서 4개", find.ResultText);
+        boxes[0].Text = "1a";
+        Key(app, Keys.Control | Keys.Shift | Keys.Tab);
+        first.Select(0, 0);
+        Ui.Click(app, "검색", "다음 찾기");
+        await Ui.Until(() => first.SelectionStart == 0 && first.SelectionEnd == 2, "the first match");
+        Ui.Click(app, "검색", "다음 찾기");
+        await Ui.Until(() => first.SelectionStart == 6, "the next match");
+        find.Close();
+        await Ui.CloseAsync(app);
+    });
+
+    [Fact]
+    public void MultiEditSelectsEveryWordAndNumbersColumns() => Ui.Run(async () =>
+    {
+        var app = await Ui.StartAsync();
+        var s = app.Current.Editor;
+        s.SetText("x = x + x");
+        s.Select(0, 1);
+        Ui.Click(app, "다중 편집", "같은 단어 모두 선택");
+        Assert.Equal(3, s.Call(2570));
+        s.SetText("a\nb\nc");
+        s.Select(0, 0); s.Call(2573, 2, 2); s.Call(2573, 4, 4);
+        Ui.Answer<ColumnDialog>(dialog =>
+        {
+            Ui.Descendants(dialog).OfType<CheckBox>().Single().Checked = true;
+            var numbers = Ui.Descendants(dialog).OfType<NumericUpDown>().ToArray();
+            (numbers[0].Value, numbers[1].Value) = (5, 10);
+            dialog.AcceptButton.PerformClick();
+        });
+        Ui.Click(app, "다중 편집", "열 편집기…");
+        Assert.Equal("5a\n15b\n25c", s.AllText());
+        await Ui.CloseAsync(app);
     });
 
     [Fact]
