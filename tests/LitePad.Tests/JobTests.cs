@@ -355,15 +355,19 @@ public class JobTests
     });
 
     [Fact]
-    public void ReopenWithAnotherEncodingAndConvertLineEnds() => Ui.Run(async () =>
+    public void ReopenConvertLineEndsAndSaveInAnotherEncoding() => Ui.Run(async () =>
     {
         var app = await Ui.StartAsync();
-        await app.OpenAsync(Write(Ui.Folder(), "é.txt", Encoding.UTF8.GetBytes("é\r\nb")));
+        var path = Write(Ui.Folder(), "é.txt", Encoding.UTF8.GetBytes("é\r\nb"));
+        await app.OpenAsync(path);
         Ui.Click(app, "인코딩", "이 인코딩으로 다시 열기", "서유럽 Windows-1252");
         await Ui.Until(() => app.Current.Encoding.CodePage == 1252, "the reload");
         Assert.Equal("Ã©\r\nb", app.Current.Editor.AllText());
         Ui.Click(app, "인코딩", "줄바꿈 변환", "Unix LF");
         Assert.Equal(("Ã©\nb", 2L), (app.Current.Editor.AllText(), app.Current.Editor.Call(2030)));
+        Ui.Click(app, "인코딩", "저장 인코딩 변환", "UTF-16 LE BOM");
+        Assert.True(await app.SaveAsync(app.Current));
+        Assert.Equal([0xFF, 0xFE, .. Encoding.Unicode.GetBytes("Ã©\nb")], File.ReadAllBytes(path));
         await Ui.CloseAsync(app);
     });
 
