@@ -4,7 +4,7 @@ namespace LitePad;
 
 internal static class DialogUiTests
 {
-    private static IEnumerable<Control> Descendants(Control root)
+    internal static IEnumerable<Control> Descendants(Control root)
     {
         foreach (Control child in root.Controls)
         {

@@ -71,7 +71,7 @@ internal static class FoldingTests
         s.Call(Native.WM_LBUTTONDOWN, 1, lParam);
         s.Call(Native.WM_LBUTTONUP, 0, lParam);
     }
-    static bool DispatchShortcut(MainForm app, Keys key)
+    internal static bool DispatchShortcut(MainForm app, Keys key)
     {
         // WM_SYSKEYDOWN with the Alt context bit set.
         Message message = Message.Create(app.Handle, 0x0104, (nint)((int)key & 0xFFFF), (nint)0x20000000);

@@ -938,11 +938,7 @@ internal sealed class MainForm : Form
     /// <summary>
     /// Mono's Windows Forms lacks Control.LogicalToDeviceUnits; one logical unit is one pixel at 96 DPI.
     /// </summary>
-    private new int LogicalToDeviceUnits(int value)
-    {
-        using var graphics = CreateGraphics();
-        return (int)Math.Round(value * graphics.DpiX / 96f);
-    }
+    private new int LogicalToDeviceUnits(int value) => DialogStyle.Scale(value);
 
     public async Task Guard(Func<Task> operation)
     {

@@ -8,11 +8,6 @@ namespace LitePad.Tests;
 public class JobTests
 {
     static string Status(MainForm app) => string.Join(" | ", app.Controls.OfType<StatusStrip>().Single().Items.Cast<ToolStripItem>().Select(x => x.Text));
-    static bool Key(MainForm app, Keys key)
-    {
-        var message = Message.Create(app.Handle, 0x0100, (nint)((int)key & 0xFFFF), (nint)0);
-        return (bool)typeof(MainForm).GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(app, [message, key])!;
-    }
     static string Write(string folder, string name, byte[] bytes) { var path = Path.Combine(folder, name); File.WriteAllBytes(path, bytes); return path; }
 
     [Fact]
@@ -225,7 +220,7 @@ public class JobTests
         Assert.Equal("1a 2b 1a", first.AllText());
         Assert.Contains("2개 문서에서 4개", find.ResultText);
         boxes[0].Text = "1a";
-        Key(app, Keys.Control | Keys.Shift | Keys.Tab);
+        FoldingTests.DispatchShortcut(app, Keys.Control | Keys.Shift | Keys.Tab);
         first.Select(0, 0);
         Ui.Click(app, "검색", "다음 찾기");
         await Ui.Until(() => first.SelectionStart == 0 && first.SelectionEnd == 2, "the first match");
@@ -415,9 +410,9 @@ public class JobTests
         Ui.Click(app, "도구", "이 탭을 비교 대상으로 선택");
         app.NewDocument().Editor.SetText("same\nnew\nend\nmore");
         Ui.Click(app, "도구", "이 탭을 비교 대상으로 선택");
-        Assert.True(Key(app, Keys.Control | Keys.Tab));
+        Assert.True(FoldingTests.DispatchShortcut(app, Keys.Control | Keys.Tab));
         Assert.Equal(0, app.Documents.ToList().IndexOf(app.Current));
-        Assert.True(Key(app, Keys.Control | Keys.Shift | Keys.Tab));
+        Assert.True(FoldingTests.DispatchShortcut(app, Keys.Control | Keys.Shift | Keys.Tab));
         Assert.Equal(1, app.Documents.ToList().IndexOf(app.Current));
         Ui.Click(app, "도구", "선택한 두 탭 줄 비교");
         await Ui.Until(() => app.OwnedForms.OfType<CompareForm>().Any(), "the compare window");

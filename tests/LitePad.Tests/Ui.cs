@@ -57,12 +57,7 @@ static class Ui
 
     public static async Task CloseAsync(MainForm app)
     {
-        var closed = new TaskCompletionSource<bool>();
-        app.FormClosed += (_, _) => closed.TrySetResult(true);
-        app.Close();
-        if (await Task.WhenAny(closed.Task, Task.Delay(15000)) != closed.Task)
-            throw new TimeoutException("The window did not close; open: " + string.Join(" | ", Application.OpenForms.Cast<Form>()
-                .Select(f => f.Text + ": " + string.Join(" ", Descendants(f).OfType<Label>().Select(x => x.Text)))));
+        await AutoIndentTests.CloseAsync(app);
         app.Dispose();
     }
 
@@ -96,8 +91,7 @@ static class Ui
 
     public static Button Button(Control root, string text) => Descendants(root).OfType<Button>().FirstOrDefault(x => x.Text.Replace("&", "") == text);
 
-    public static IEnumerable<Control> Descendants(Control root) =>
-        root.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Descendants(x)));
+    public static IEnumerable<Control> Descendants(Control root) => DialogUiTests.Descendants(root);
 
     public static async Task Until(Func<bool> condition, string what)
     {
