@@ -292,6 +292,9 @@ sealed class HexView : Control
     /// </summary>
     protected override bool IsInputKey(Keys keyData) => true;
 
+    // Mono's menu bar takes a plain letter as a mnemonic unless the focused control claims the character.
+    protected override bool IsInputChar(char charCode) => true;
+
     protected override void OnKeyDown(KeyEventArgs e)
     {
         base.OnKeyDown(e);

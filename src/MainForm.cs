@@ -368,6 +368,8 @@ internal sealed class MainForm : Form
     {
         if (page.Contains(ActiveControl)) ActiveControl = tabs;
         tabs.TabPages.Remove(page);
+        // Mono leaves the page that takes the removed one's index hidden, and the focus on the tab strip.
+        tabs.SelectedTab?.Show(); Current?.Editor?.Focus(); Current?.Hex?.Focus();
     }
 
     private static int MatchingBom(string path, EncodingChoice encoding)

@@ -116,12 +116,14 @@ public class JobTests
         app.Current.Editor.Str(2170, "버릴 내용");
         Ui.Click(app, "파일", "새 문서");
         app.Current.Editor.Str(2170, "남길 내용");
+        FoldingTests.DispatchShortcut(app, Keys.Control | Keys.Tab);
         string asked = null;
         Ui.Answer(DialogResult.No, text => asked = text);
         Ui.Click(app, "파일", "현재 탭 닫기");
         await Ui.Until(() => app.Documents.Count == 1, "the tab closes");
-        Assert.Contains("'새 문서 2' 변경 내용을 저장할까요?", asked);
-        Assert.Equal("버릴 내용", app.Current.Editor.AllText());
+        Assert.Contains("'새 문서 1' 변경 내용을 저장할까요?", asked);
+        Assert.Equal("남길 내용", app.Current.Editor.AllText());
+        Assert.True(app.Current.Editor.Visible && app.Current.Editor.Focused, "the next tab shows and takes the typing");
         await Ui.CloseAsync(app);
     });
 
@@ -445,27 +447,28 @@ public class JobTests
         await Ui.Until(() => shown != null, "the hash");
         Assert.Contains(BitConverter.ToString(SHA256.Create().ComputeHash(new byte[] { 0xAA, 0, 1, 2, 3 })).Replace("-", ""), shown);
         Assert.Equal(new byte[] { 0, 1, 2, 3 }, File.ReadAllBytes(path));
+        foreach (var c in "CA")
+        {
+            // A typed character as the message loop hands it on: first the window's key preprocessing (menu mnemonics).
+            var typed = Message.Create(hex.Handle, 0x102, (IntPtr)c, IntPtr.Zero);
+            if (!hex.PreProcessMessage(ref typed)) typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(hex, [typed]);
+        }
+        Assert.Equal(0xCA, hex.Read(0));
         await Ui.CloseAsync(app);
     });
 
     [Fact]
     public void RecoveryFolderOpensInTheFileManager() => Ui.Run(async () =>
     {
+        // tests/run puts stubs/bin on PATH, as the README start command does, so this runs the project's stand-in.
         var profile = Ui.Folder();
-        var bin = Ui.Folder();
-        var log = Path.Combine(bin, "opened");
-        File.WriteAllText(Path.Combine(bin, "explorer.exe"), $"#!/bin/sh\necho \"$1\" > '{log}'\n");
-        System.Diagnostics.Process.Start("chmod", $"+x \"{Path.Combine(bin, "explorer.exe")}\"")!.WaitForExit();
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
-        try
-        {
-            var app = await Ui.StartAsync(profile);
-            Ui.Click(app, "도구", "복원 파일 폴더 열기");
-            await Ui.Until(() => File.Exists(log) && File.ReadAllText(log).Length > 0, "explorer.exe runs");
-            Assert.Equal(profile, File.ReadAllText(log).Trim());
-            await Ui.CloseAsync(app);
-        }
-        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        Write(profile, "복원본.txt", []);
+        var listing = Path.Combine(Path.GetTempPath(), "explorer.txt");
+        File.Delete(listing);
+        var app = await Ui.StartAsync(profile);
+        Ui.Click(app, "도구", "복원 파일 폴더 열기");
+        await Ui.Until(() => File.Exists(listing) && File.ReadAllText(listing).Contains("복원본.txt"), "explorer.exe lists the profile folder");
+        Assert.StartsWith(profile + "\n", File.ReadAllText(listing));
+        await Ui.CloseAsync(app);
     });
 }
