@@ -461,5 +461,5 @@ public partial class ScintillaControl
         FoldsChanged();
     }
 
-    void FoldsChanged() { visibleMap = null; SetFirst(first); updated |= 4; }
+    void FoldsChanged() { visibleMap = rowStarts = null; SetFirst(first); updated |= 4; }
 }

@@ -86,7 +86,7 @@ public partial class ScintillaControl : Control
 
     // Queries and target/search settings change nothing on screen, so they skip the repaint.
     static bool Quiet(int m) => m is 2006 or 2008 or 2009 or 2010 or 2030 or 2039 or 2078 or 2079 or 2129 or 2136 or 2140 or 2143
-        or 2145 or 2152 or 2154 or 2159 or 2165 or 2166 or 2167 or 2187 or 2190 or 2191 or 2192 or 2193 or 2197 or 2198 or 2223
+        or 2145 or 2152 or 2154 or 2159 or 2164 or 2165 or 2166 or 2167 or 2187 or 2190 or 2191 or 2192 or 2193 or 2197 or 2198 or 2223
         or 2225 or 2228 or 2230 or 2243 or 2269 or 2276 or 2279 or 2357 or 2374 or 2382 or 2383 or 2417 or 2418 or 2570 or 2577
         or 2579 or 2686 or 3001 or 3002 or 4002;
 
@@ -181,6 +181,7 @@ public partial class ScintillaControl : Control
             sels[i] = new Range(Moved(r.Anchor, insert, pos, n, grow && r.Anchor > r.Caret), Moved(r.Caret, insert, pos, n, grow && r.Caret > r.Anchor));
         }
         if (linesAdded != 0) visibleMap = null;
+        rowStarts = null;
         updated |= 1;
         Raise(new SCNotification { Code = 2008, Position = pos, Length = n, LinesAdded = linesAdded, ModificationType = (insert ? 1 : 2) | source });
         if (calls == 0) Invalidate();
@@ -199,7 +200,7 @@ public partial class ScintillaControl : Control
         doc = next;
         doc.Views.Add(this);
         Single(0, 0);
-        first = 0; xOffset = 0; targetStart = targetEnd = 0; visibleMap = null;
+        first = 0; xOffset = 0; targetStart = targetEnd = 0; visibleMap = rowStarts = null;
         updated |= 3;
     }
 
@@ -294,7 +295,8 @@ public partial class ScintillaControl : Control
             case 2154: return doc.Lines;
             case 2159: return doc.Modified ? 1 : 0;
             case 2160: Single(wp < 0 ? (lp < 0 ? Length : lp) : wp, lp < 0 ? Length : lp); return 0; // SETSEL
-            case 2165: return (DisplayOf(doc.LineOf(Clamp(lp))) - first) * lineHeight;
+            case 2164: return (int)(TextLeft + RowOf(lp).Cell * cw - xOffset);
+            case 2165: return (RowOf(lp).Row - first) * lineHeight;
             case 2166: return doc.LineOf(Clamp(wp));
             case 2167: return wp < 0 || wp > doc.Lines ? -1 : (nint)doc.LineStart(wp);
             case 2169: scrollCaret = true; return 0;
@@ -334,7 +336,7 @@ public partial class ScintillaControl : Control
             case 2244: margins[wp & 7].Mask = (int)lp; return 0;
             case 2246: margins[wp & 7].Sensitive = lp != 0; return 0;
             case 2530: if (wp >= 0 && wp < doc.Lines) { var d = doc.Data[(int)wp]; d.Margin = l == 0 ? null : InText(l); doc.Data[(int)wp] = d; } return 0;
-            case 2268: wrapMode = (int)wp; return 0;
+            case 2268: SetWrap((int)wp); return 0;
             case 2269: return wrapMode;
             case 2276: return (int)Math.Ceiling(Cells(InText(l)) * cw);
             case 2279: return lineHeight;
@@ -359,7 +361,7 @@ public partial class ScintillaControl : Control
             case 2377: Doc.From(l)?.Release(); return 0;
             case 2382: status = (int)wp; return 0;
             case 2383: return status;
-            case 2388: controlSymbol = (int)wp; return 0;
+            case 2388: controlSymbol = (int)wp; rowStarts = null; return 0;
             case 2417: return (nint)Before(wp);
             case 2418: return (nint)After(wp);
             case 2556: Single(wp, wp, false); return 0;

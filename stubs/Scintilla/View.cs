@@ -26,10 +26,10 @@ public partial class ScintillaControl
     readonly Dictionary<int, SolidBrush> brushes = [];
     readonly VScrollBar vbar = new() { Dock = DockStyle.Right };
     readonly HScrollBar hbar = new() { Dock = DockStyle.Bottom };
-    int viewWS, controlSymbol, zoom, wrapMode, caretLineBack = 0xE8FFFF, first, xOffset, lineHeight = 16, widest;
+    int viewWS, controlSymbol, zoom, wrapMode, caretLineBack = 0xE8FFFF, first, xOffset, lineHeight = 16, widest, wrapWidth;
     bool viewEOL, caretLineVisible, dragging;
     float cw = 8;
-    int[]? visibleMap;
+    int[]? visibleMap, rowStarts;
     Font[] fonts = [];
 
     static string ChooseFamily()
@@ -107,12 +107,13 @@ public partial class ScintillaControl
 
     int DisplayCount => VisibleMap()?.Length ?? doc.Lines;
 
-    int DisplayOf(int line)
+    int DisplayOf(int line) => VisibleMap() is { } map ? Floor(map, map.Length, line) : line;
+
+    /// <summary>The last of the first count (ascending) entries that is at most value, or 0.</summary>
+    static int Floor(int[] a, int count, int value)
     {
-        var map = VisibleMap();
-        if (map == null) return line;
-        int lo = 0, hi = map.Length - 1;
-        while (lo < hi) { int mid = (lo + hi + 1) / 2; if (map[mid] <= line) lo = mid; else hi = mid - 1; }
+        int lo = 0, hi = count - 1;
+        while (lo < hi) { int mid = (lo + hi + 1) / 2; if (a[mid] <= value) lo = mid; else hi = mid - 1; }
         return lo;
     }
 
@@ -123,14 +124,99 @@ public partial class ScintillaControl
         return map == null ? display : map[display];
     }
 
-    void SetFirst(int line) => first = Math.Max(0, Math.Min(line, DisplayCount - LinesOnScreen));
+    // ---- Wrapping: with it on, scrolling, painting and hit testing count rows, each display line taking as
+    // many as the text area's width needs; with it off a display line is one row ----
+    int WrapCells => Math.Max(1, (int)((TextAreaWidth - TextLeft) / cw) - 1);
+
+    /// <summary>With wrap on, the first row of each display line and then the row count; rebuilt for a new width
+    /// with the same line at the top.</summary>
+    int[]? RowStarts()
+    {
+        if (wrapMode == 0) return null;
+        int width = WrapCells, count = DisplayCount;
+        if (rowStarts != null && wrapWidth == width) return rowStarts;
+        int top = rowStarts == null ? -1 : Floor(rowStarts, rowStarts.Length - 1, first);
+        var starts = new int[count + 1];
+        for (int d = 0; d < count; d++)
+        {
+            int line = DocLine(d);
+            // A byte takes at most 4 cells, so a short line needs no layout to know it is one row.
+            starts[d + 1] = starts[d] + (4 * (doc.LineEnd(line) - doc.LineStart(line)) <= width ? 1 : Wrap(line).Starts.Length);
+        }
+        (rowStarts, wrapWidth) = (starts, width);
+        if (top >= 0 && top < count) first = starts[top];
+        return starts;
+    }
+
+    /// <summary>A line's layout and the layout index each of its rows starts at: breaks follow the last space
+    /// that lets the row fit, else the width; a space that overflows stays at the row's end.</summary>
+    (LineLayout L, int[] Starts) Wrap(int line, int maxCell = int.MaxValue, long stopAt = long.MaxValue)
+    {
+        if (wrapMode == 0) return (Lay(line, maxCell, stopAt), [0]);
+        var l = Lay(line);
+        long ls = doc.LineStart(line);
+        var starts = new List<int> { 0 };
+        for (int k = 0, start = 0, space = 0, width = WrapCells; k < l.Count; k++)
+        {
+            bool blank = doc[ls + l.Byte[k]] is (byte)' ' or (byte)'\t';
+            if (k > start && l.Cell[k + 1] - l.Cell[start] > width)
+            {
+                if (!blank) starts.Add(start = space > start && l.Cell[k + 1] - l.Cell[space] <= width ? space : k);
+                else if (k + 1 < l.Count) starts.Add(start = k + 1);
+            }
+            if (blank) space = k + 1;
+        }
+        return (l, starts.ToArray());
+    }
+
+    int RowCount => RowStarts() is { } starts ? starts[starts.Length - 1] : DisplayCount;
+
+    /// <summary>The document line shown on a display row, and which of that line's rows it is.</summary>
+    (int Line, int Sub) RowLine(int row)
+    {
+        if (RowStarts() is not { } starts) return (DocLine(row), 0);
+        row = Math.Max(0, Math.Min(row, starts[starts.Length - 1] - 1));
+        int d = Floor(starts, starts.Length - 1, row);
+        return (DocLine(d), row - starts[d]);
+    }
+
+    int FirstRow(int line) => RowStarts() is { } starts ? starts[DisplayOf(line)] : DisplayOf(line);
+
+    /// <summary>The display row a position is on, and its cell counted from that row's start.</summary>
+    (int Row, int Cell) RowOf(long pos)
+    {
+        pos = Clamp(pos);
+        int line = doc.LineOf(pos), sub = 0;
+        var (l, starts) = Wrap(line, int.MaxValue, pos);
+        int k = Index(l, pos - doc.LineStart(line));
+        while (sub + 1 < starts.Length && starts[sub + 1] <= k) sub++;
+        return (FirstRow(line) + sub, l.Cell[k] - l.Cell[starts[sub]]);
+    }
+
+    void SetWrap(int mode)
+    {
+        int top = RowLine(first).Line;
+        (wrapMode, rowStarts, xOffset) = (mode, null, 0);
+        hbar.Visible = mode == 0;
+        SetFirst(FirstRow(top));
+        updated |= 4;
+    }
+
+    void SetFirst(int row)
+    {
+        int before = first, count = RowCount;
+        // A re-wrap for a new width moves first to keep its line at the top; row moves with it.
+        first = Math.Max(0, Math.Min(row + first - before, count - LinesOnScreen));
+    }
 
     void ScrollToCaret()
     {
-        int d = DisplayOf(CaretLine), n = LinesOnScreen;
+        var (d, cell) = RowOf(Caret);
+        int n = LinesOnScreen;
         if (d < first) SetFirst(d);
         else if (d >= first + n) SetFirst(d - n + 1);
-        float x = CellOf(Caret) * cw;
+        if (wrapMode != 0) { updated |= 4; return; }
+        float x = cell * cw;
         int width = TextAreaWidth - TextLeft;
         if (x < xOffset) xOffset = (int)Math.Max(0, x - width / 3);
         else if (x > xOffset + width - 2 * cw) xOffset = (int)(x - width * 2 / 3);
@@ -148,7 +234,7 @@ public partial class ScintillaControl
 
     void UpdateScrollBars()
     {
-        SetBar(vbar, DisplayCount - 1, LinesOnScreen, first);
+        SetBar(vbar, RowCount - 1, LinesOnScreen, first);
         int width = Math.Max(1, TextAreaWidth - TextLeft);
         SetBar(hbar, Math.Max(xOffset + width, (int)((widest + 4) * cw)), width, xOffset);
         hbar.SmallChange = Math.Max(1, (int)cw);
@@ -229,9 +315,19 @@ public partial class ScintillaControl
         return start + l.Byte[l.Count];
     }
 
-    int LineAt(int y) => DocLine(first + (int)Math.Floor(y / (double)lineHeight));
+    (int Line, int Sub) RowAt(int y) => RowLine(first + (int)Math.Floor(y / (double)lineHeight));
+    int LineAt(int y) => RowAt(y).Line;
     double CellFromX(int x) => Math.Max(0, (x - TextLeft + xOffset) / (double)cw);
-    long PosFromPoint(int x, int y) => PosFromCell(LineAt(y), CellFromX(x), true);
+
+    long PosFromPoint(int x, int y)
+    {
+        var (line, sub) = RowAt(y);
+        if (wrapMode == 0) return PosFromCell(line, CellFromX(x), true);
+        // Past the end of a row that is not the line's last, the caret goes before the row's last character.
+        var (l, starts) = Wrap(line);
+        int end = sub + 1 < starts.Length ? starts[sub + 1] - 1 : l.Count;
+        return Math.Min(PosFromCell(line, CellFromX(x) + l.Cell[starts[sub]], true), doc.LineStart(line) + l.Byte[end]);
+    }
 
     // ---- Painting ----
     protected override void OnPaint(PaintEventArgs e)
@@ -240,35 +336,45 @@ public partial class ScintillaControl
         g.TextRenderingHint = TextRenderingHint.AntiAlias;
         SetFirst(first);
         int width = TextAreaWidth, height = TextAreaHeight, left = MarginsWidth, caretLine = CaretLine;
-        int count = Math.Max(0, Math.Min(LinesOnScreen + 1, DisplayCount - first));
-        if (count > 0) doc.EnsureStyled(DocLine(first + count - 1));
+        int count = Math.Max(0, Math.Min(LinesOnScreen + 1, RowCount - first));
+        if (count > 0) doc.EnsureStyled(RowLine(first + count - 1).Line);
         g.Clear(Colour(styles[32].Back));
         g.SetClip(new Rectangle(left, 0, Math.Max(0, width - left), height));
-        for (int k = 0; k < count; k++) PaintLine(g, DocLine(first + k), k * lineHeight, width, caretLine);
+        for (int k = 0; k < count;)
+        {
+            var (line, sub) = RowLine(first + k);
+            var (l, starts) = Wrap(line, (int)((xOffset + width) / cw) + 2);
+            do PaintLine(g, line, l, starts, Math.Min(sub, starts.Length - 1), k * lineHeight, width, caretLine);
+            while (++k < count && ++sub < starts.Length);
+        }
         g.ResetClip();
         PaintMargins(g, count, height);
     }
 
-    void PaintLine(Graphics g, int line, int y, int width, int caretLine)
+    /// <summary>Paints row sub of a line laid out as l with its rows starting at the layout indexes in starts.</summary>
+    void PaintLine(Graphics g, int line, LineLayout l, int[] starts, int sub, int y, int width, int caretLine)
     {
         long ls = doc.LineStart(line), le = doc.LineEnd(line), next = doc.LineStart(line + 1);
+        int from = starts[sub], to = sub + 1 < starts.Length ? starts[sub + 1] : l.Count;
+        bool last = sub + 1 == starts.Length;
+        long rs = ls + l.Byte[from], re = last ? le : ls + l.Byte[to];
         int textLeft = TextLeft, markers = doc.Data[line].Markers, back = -1;
         for (int n = 0; n < 32; n++) if ((markers >> n & 1) != 0 && markerSymbol[n] == 22) back = markerBack[n];
         if (back < 0 && caretLineVisible && line == caretLine) back = caretLineBack;
         if (back >= 0) g.FillRectangle(Brush(back), MarginsWidth, y, width, lineHeight);
-        var l = Lay(line, (int)((xOffset + width) / cw) + 2);
         widest = Math.Max(widest, l.Cell[l.Count]);
-        float X(int cell) => textLeft + cell * cw - xOffset;
+        float shift = xOffset + l.Cell[from] * cw;
+        float X(int cell) => textLeft + cell * cw - shift;
         int CellAt(long pos) => l.Cell[Index(l, pos - ls)];
         foreach (var r in sels)
         {
-            if (r.Empty || r.End < ls || r.Start > le) continue;
-            float x1 = X(CellAt(Math.Max(r.Start, ls))), x2 = X(CellAt(Math.Min(r.End, le))) + (r.End > le ? cw : 0);
+            if (r.Empty || r.End < rs || r.Start > re) continue;
+            float x1 = X(CellAt(Math.Max(r.Start, rs))), x2 = X(CellAt(Math.Min(r.End, re))) + (last && r.End > le ? cw : 0);
             g.FillRectangle(Brush(0xFFD6AD), x1, y, x2 - x1, lineHeight);
         }
-        int k = 0;
-        while (k < l.Count && l.Cell[k + 1] * cw < xOffset) k++;
-        while (k < l.Count)
+        int k = from;
+        while (k < to && l.Cell[k + 1] * cw < shift) k++;
+        while (k < to)
         {
             int at = (int)ls + l.Byte[k], style = doc.Styles?[at] ?? 0;
             byte b = doc[at];
@@ -293,14 +399,14 @@ public partial class ScintillaControl
                 continue;
             }
             int j = k + 1;
-            while (j < l.Count && l.Cell[j + 1] - l.Cell[j] == 1 && (doc.Styles?[(int)ls + l.Byte[j]] ?? 0) == style
+            while (j < to && l.Cell[j + 1] - l.Cell[j] == 1 && (doc.Styles?[(int)ls + l.Byte[j]] ?? 0) == style
                 && doc[ls + l.Byte[j]] is var c && c >= 32 && c != 127 && !(c == ' ' && viewWS != 0)) j++;
             if (s.Back != styles[32].Back) g.FillRectangle(Brush(s.Back), X(l.Cell[k]), y, (l.Cell[j] - l.Cell[k]) * cw, lineHeight);
             g.DrawString(l.Text.Substring(l.Char[k], l.Char[j] - l.Char[k]), font, Brush(s.Fore), X(l.Cell[k]), y, format);
             if (X(l.Cell[j]) > width) break;
             k = j;
         }
-        if (viewEOL && next > le && l.Byte[l.Count] == le - ls)
+        if (viewEOL && last && next > le && l.Byte[l.Count] == le - ls)
         {
             string mark = next - le == 2 ? "CRLF" : doc[le] == '\r' ? "CR" : "LF";
             float x = X(l.Cell[l.Count]) + 3;
@@ -310,7 +416,7 @@ public partial class ScintillaControl
         }
         foreach (var r in sels)
         {
-            if (r.Caret < ls || r.Caret > le) continue;
+            if (r.Caret < rs || r.Caret > re || !last && r.Caret == re) continue;
             float x = X(CellAt(r.Caret));
             g.FillRectangle(Brush(r.Equals(sels[main]) ? 0 : 0x606060), x, overtype ? y + lineHeight - 2 : y, overtype ? cw : 2, overtype ? 2 : lineHeight);
         }
@@ -327,7 +433,9 @@ public partial class ScintillaControl
             g.FillRectangle(Brush(m.Type == 0 ? folder ? 0xF3F3F3 : 0xFAFAFA : styles[33].Back), x, 0, m.Width, height);
             for (int k = 0; k < count; k++)
             {
-                int line = DocLine(first + k), y = k * lineHeight;
+                var (line, sub) = RowLine(first + k);
+                int y = k * lineHeight;
+                if (sub > 0) continue;
                 string? text = m.Type == 1 ? (line + 1).ToString() : m.Type is 4 or 5 ? doc.Data[line].Margin : null;
                 if (!string.IsNullOrEmpty(text))
                 {

@@ -280,6 +280,12 @@ public class JobTests
         Ui.Click(app, "보기", "모든 기호 표시");
         Ui.Click(app, "보기", "모든 기호 표시");
         Assert.Equal((0L, 0L, 0L), (s.Call(2374), s.Call(2020), s.Call(2355)));
+        // SCI_POINTYFROMPOSITION: a 300-character line ends rows below its start with 자동 줄바꿈, on its row without.
+        s.SetText(string.Join(" ", Enumerable.Repeat("wrapping", 34)).Substring(0, 300));
+        Ui.Click(app, "보기", "자동 줄바꿈");
+        Assert.True(s.Call(2165, 0, 300) > s.Call(2165, 0, 0), "the line wraps");
+        Ui.Click(app, "보기", "자동 줄바꿈");
+        Assert.Equal(s.Call(2165, 0, 0), s.Call(2165, 0, 300));
         await Ui.CloseAsync(app);
     });
 
