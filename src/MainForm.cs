@@ -548,7 +548,8 @@ internal sealed class MainForm : Form
 
     private async Task ChooseOpenAsync()
     {
-        using var dialog = new OpenFileDialog { Multiselect = true, Filter = "모든 파일|*.*|텍스트 파일|*.txt;*.log;*.json;*.xml;*.html;*.sql" };
+        // Mono's file dialogs start in ~/Desktop and warn first where that folder does not exist.
+        using var dialog = new OpenFileDialog { InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal), Multiselect = true, Filter = "모든 파일|*.*|텍스트 파일|*.txt;*.log;*.json;*.xml;*.html;*.sql" };
         if (dialog.ShowDialog(this) == DialogResult.OK) foreach (var path in dialog.FileNames) await Guard(() => OpenAsync(path));
     }
 
@@ -560,7 +561,8 @@ internal sealed class MainForm : Form
         var target = d.Path;
         if (saveAs || target is null)
         {
-            using var dialog = new SaveFileDialog { FileName = d.Name, Filter = "모든 파일|*.*", OverwritePrompt = true };
+            // Mono's file dialogs start in ~/Desktop and warn first where that folder does not exist.
+            using var dialog = new SaveFileDialog { InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal), FileName = d.Name, Filter = "모든 파일|*.*", OverwritePrompt = true };
             if (dialog.ShowDialog(this) != DialogResult.OK) return false;
             target = dialog.FileName;
         }
