@@ -19,7 +19,8 @@ internal static class Formatting
     {
         string result = language switch
         {
-            "json" => JsonSerializer.Serialize(JsonDocument.Parse(input).RootElement, new JsonSerializerOptions
+            // A deserialized element owns its data, so no parsed document is left holding pooled buffers.
+            "json" => JsonSerializer.Serialize(JsonSerializer.Deserialize<JsonElement>(input), new JsonSerializerOptions
             {
                 WriteIndented = true,
                 Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
@@ -29,6 +30,9 @@ internal static class Formatting
             "sql" => Sql(input),
             _ => throw new InvalidOperationException("정렬은 HTML, XML, JSON, SQL에서 지원됩니다. 언어 메뉴에서 문서 종류를 선택해 주세요.")
         };
+        // A trailing line break of the input is kept, so formatting selected whole lines does not
+        // join the last of them to the line after the selection.
+        if (input is [.., '\n' or '\r'] && result is not [.., '\n']) result += "\n";
         // All line breaks are first normalised to "\n" so each serializer's own newline style is
         // replaced by the document's eol exactly once.
         return result.Replace("\r\n", "\n").Replace('\r', '\n').Replace("\n", eol);

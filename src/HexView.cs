@@ -348,7 +348,7 @@ sealed class HexView : Control
             {
                 var text = Encoding.GetEncoding(1252, EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback);
                 var data = text.GetBytes(e.KeyChar.ToString());
-                if (InsertMode || Length == 0) InsertBytes(Caret, data); else SetBytes(Caret, data);
+                if (InsertMode || Length == 0 || Caret == Length) InsertBytes(Caret, data); else SetBytes(Caret, data);
                 Go(Caret + data.Length);
                 e.Handled = true;
                 return;

@@ -104,11 +104,6 @@ internal sealed class LogTailer
             }
             int count = (int)Math.Min(BlockSize, Math.Max(0, current.Length - start));
             var bytes = await SampleAsync(file, start, count);
-            var chars = new char[encoding.GetMaxCharCount(bytes.Length)];
-            int used = before.GetChars(bytes, 0, bytes.Length, chars, 0, false);
-            // Bytes held inside the decoder as an incomplete sequence: input bytes minus the bytes
-            // of the chars produced, e.g. 0 + 5 read - 3 decoded = 2 pending.
-            long nextPending = Math.Max(0, (reset ? 0 : pendingBytes) + bytes.Length - encoding.GetByteCount(chars, 0, used));
             long nextOffset = start + bytes.Length;
             var nextTail = await SampleAsync(file, Math.Max(0, nextOffset - 64), (int)Math.Min(64, nextOffset));
             var after = FileState.Read(file);
@@ -117,7 +112,12 @@ internal sealed class LogTailer
             if (after.Length < nextOffset) { missing = true; throw new IOException("파일 교체 중입니다. 다음 주기에 다시 읽습니다."); }
             if ((reset || prefix.Length == 0)) prefix = await SampleAsync(file, 0, (int)Math.Min(64, nextOffset));
             // Fields change only after every read succeeds, so a failed poll leaves the previous
-            // position intact.
+            // position intact; the shared decoder is fed only here for the same reason.
+            var chars = new char[encoding.GetMaxCharCount(bytes.Length)];
+            int used = before.GetChars(bytes, 0, bytes.Length, chars, 0, false);
+            // Bytes held inside the decoder as an incomplete sequence: input bytes minus the bytes
+            // of the chars produced, e.g. 0 + 5 read - 3 decoded = 2 pending.
+            long nextPending = Math.Max(0, (reset ? 0 : pendingBytes) + bytes.Length - encoding.GetByteCount(chars, 0, used));
             tail = nextTail; decoder = before; pendingBytes = nextPending; state = current; offset = nextOffset; missing = false;
             return new(new string(chars, 0, used), reset, false, current, offset);
         }

@@ -80,7 +80,7 @@ internal sealed class MainForm : Form
         // A left click within 24 logical units of the tab's right edge hits the drawn × and closes
         // the tab. Ctrl+click adds the tab to the compare set, or removes it if Add returns false
         // because it was already there.
-        tabs.MouseDown += (_, e) => { for (var i = 0; i < tabs.TabCount; i++) { var r = tabs.GetTabRect(i); if (r.Contains(e.Location)) { var d = docs.First(x => x.Page == tabs.TabPages[i]); if (e.Button == MouseButtons.Middle || e.Button == MouseButtons.Left && e.X > r.Right - LogicalToDeviceUnits(24)) _ = CloseTabAsync(d); else if (e.Button == MouseButtons.Left && (ModifierKeys & Keys.Control) != 0) { _ = compare.Add(d) || compare.Remove(d); tabs.Invalidate(); } else if (e.Button == MouseButtons.Right) { tabs.SelectedTab = d.Page; TabMenu(d).Show(tabs, e.Location); } break; } } };
+        tabs.MouseDown += (_, e) => { for (var i = 0; i < tabs.TabCount; i++) { var r = tabs.GetTabRect(i); if (r.Contains(e.Location)) { var d = docs.First(x => x.Page == tabs.TabPages[i]); if (e.Button == MouseButtons.Middle || e.Button == MouseButtons.Left && e.X > r.Right - LogicalToDeviceUnits(24)) _ = CloseTabAsync(d); else if (e.Button == MouseButtons.Left && (ModifierKeys & Keys.Control) != 0) { _ = compare.Add(d) || compare.Remove(d); tabs.Invalidate(); } else if (e.Button == MouseButtons.Right) { tabs.SelectedTab = d.Page; var tabMenu = TabMenu(d); tabMenu.Closed += (_, _) => BeginInvoke(new Action(tabMenu.Dispose)); tabMenu.Show(tabs, e.Location); } break; } } };
         DragEnter += static (_, e) => { if (e.Data?.GetDataPresent(DataFormats.FileDrop) == true) e.Effect = DragDropEffects.Copy; };
         DragDrop += async (_, e) => { if (e.Data?.GetData(DataFormats.FileDrop) is string[] files) foreach (var f in files) await Guard(() => OpenAsync(f)); };
         // The timer skips a tick while the app is starting, busy, closing or playing a macro, or
@@ -262,6 +262,8 @@ internal sealed class MainForm : Form
         var endian = new CheckBox { Text = "Big endian", Dock = DockStyle.Top, Height = 30, Padding = new Padding(5) };
         var heading = new Label { Text = "데이터 검사", Dock = DockStyle.Top, Height = 37, Padding = new Padding(8), Font = new Font(Font, FontStyle.Bold) };
         split.Panel1.Controls.Add(hex); split.Panel2.Controls.Add(inspector); split.Panel2.Controls.Add(endian); split.Panel2.Controls.Add(heading);
+        // A control does not dispose a font it was given, so the two made here go with the panel.
+        split.Disposed += (_, _) => { inspector.Font.Dispose(); heading.Font.Dispose(); };
         // The inspector keeps a 230-pixel strip on the right once the split is wider than 500
         // pixels.
         split.SizeChanged += (_, _) => { if (split.Width > 500) split.SplitterDistance = split.Width - 230; };
@@ -755,8 +757,8 @@ internal sealed class MainForm : Form
         if (d.Dirty) throw new IOException("변경 내용을 저장한 뒤 다시 열어 주세요.");
         var path = d.Path;
         // The old tab is removed before reopening because OpenAsync would otherwise find the same
-        // path already open and only select it.
-        docs.Remove(d); RemovePage(d.Page); d.Dispose();
+        // path already open and only select it. It also leaves the compare set, as a closed tab does.
+        docs.Remove(d); compare.Remove(d); RemovePage(d.Page); d.Dispose();
         await OpenAsync(path, hex);
     }
 

@@ -397,6 +397,7 @@ public class JobTests
             ("xml", "<r><a>1</a></r>", "<r>\n  <a>1</a>\n</r>"),
             ("html", "<div><p>x</p></div>", "<div>\n  <p>x\n  </p>\n</div>"),
             ("sql", "select a from t where b=1", "select a\nfrom t\nwhere b = 1"),
+            ("sql", "select  a -- note\n", "select a -- note\n"),
         })
         {
             s.SetText(input); s.Call(2031, 2);
@@ -433,6 +434,17 @@ public class JobTests
         compare.GetType().GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(compare, [new Message(), Keys.F7]);
         Assert.Equal(3, editors[1].Call(2166, editors[1].Caret));
         compare.Close();
+        // A marked tab reopened as hex leaves the compare set, so only one tab stays chosen.
+        Ui.Click(app, "도구", "이 탭을 비교 대상으로 선택");
+        await app.OpenAsync(Write(Ui.Folder(), "c.txt", [0x63]));
+        Ui.Click(app, "도구", "이 탭을 비교 대상으로 선택");
+        Ui.Click(app, "보기", "Hex로 다시 열기");
+        await Ui.Until(() => app.Current?.Hex != null, "the hex tab");
+        string shown = null;
+        Ui.Answer(DialogResult.OK, text => shown = text);
+        Ui.Click(app, "도구", "선택한 두 탭 줄 비교");
+        await Ui.Until(() => shown != null, "the compare message");
+        Assert.StartsWith("Ctrl을 누른 채 탭 두 개", shown);
         await Ui.CloseAsync(app);
     });
 
